@@ -1,0 +1,172 @@
+namespace Masslets.ImageProcess
+{
+    using System;
+    using System.Diagnostics;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Runtime.CompilerServices;
+    using Masslets;
+
+    /// <summary>
+    /// Receives UDP datagrams on m_nPort and hands a copy of each payload to every subscriber, one
+    /// datagram at a time.
+    /// </summary>
+    public class ImageReceiver : Masslet, DataOutput
+    {
+        public const int PORTVIDEO = 0x14f5;
+        public const int PORTAUDIO = 0x14f6;
+        public const int PORTSLIDE = 0x14f8;
+        private Socket m_sock;
+        private MassletDataReadyEventHandler m_subscribers;
+        private int m_nPort;
+        public AsyncCallback pfnReceivingCallBack;
+
+        public event MassletDataReadyEventHandler DataReadyEvent
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Combine(this.m_subscribers, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Remove(this.m_subscribers, value);
+            }
+        }
+
+        public ImageReceiver()
+        {
+            this.m_nPort = 0x1e6c;
+        }
+
+        public ImageReceiver(int port)
+        {
+            this.m_nPort = port;
+        }
+
+        void DataOutput.AddSubscriber(MassletDataReadyEventHandler subs, bool bAdd)
+        {
+            if (bAdd)
+            {
+                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Combine(this.m_subscribers, subs);
+            }
+            else
+            {
+                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Remove(this.m_subscribers, subs);
+            }
+        }
+
+        public void OnUDPDataReceived(IAsyncResult asyn)
+        {
+            try
+            {
+                StateObjectUdp asyncState = (StateObjectUdp) asyn.AsyncState;
+                // EndReceiveFrom fills remoteEndPoint with the sender's address; revlen is the
+                // datagram's byte count and may be zero for an empty datagram.
+                int revlen = asyncState.sock.EndReceiveFrom(asyn, ref asyncState.remoteEndPoint);
+                if (this.m_subscribers != null)
+                {
+                    this.ProcessData(asyncState, revlen);
+                }
+                // The next receive is posted only after subscribers return, so datagrams are
+                // delivered one at a time and a slow subscriber delays the next receive.
+                this.WaitForUDPData(asyncState.sock);
+            }
+            catch (ObjectDisposedException)
+            {
+                Debugger.Log(0, "1", @"
+OnDataReceived: Socket has been closed
+");
+            }
+            catch (SocketException exception)
+            {
+                Console.WriteLine(exception.Message);
+            }
+        }
+
+        private void ProcessData(StateObjectUdp spk, int revlen)
+        {
+            // Each subscriber gets its own array of exactly revlen bytes, because dataBuffer
+            // belongs to a single receive.
+            byte[] dataTemp = new byte[revlen];
+            for (int i = 0; i < revlen; i++)
+            {
+                dataTemp[i] = spk.dataBuffer[i];
+            }
+            this.m_subscribers(this, new MassletEventArgs(dataTemp));
+        }
+
+        public void SetPortNumber(int port)
+        {
+            this.m_nPort = port;
+        }
+
+        public override bool Start()
+        {
+            // A new socket is created on each call; the port must be set before Start to take
+            // effect.
+            this.m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            IPEndPoint remoteEPIn = new IPEndPoint(IPAddress.Any, this.m_nPort);
+            this.m_sock.Bind(remoteEPIn);
+            this.WaitForUDPData(this.m_sock);
+            return true;
+        }
+
+        public override bool Stop()
+        {
+            if (this.m_sock != null)
+            {
+                this.m_sock.Close();
+                this.m_sock = null;
+            }
+            return true;
+        }
+
+        public void WaitForUDPData(Socket sc)
+        {
+            try
+            {
+                IPEndPoint epIn = new IPEndPoint(IPAddress.Any, 0);
+                EndPoint point = epIn;
+                // A fresh state object per receive gives each datagram its own buffer and
+                // endpoint.
+                StateObjectUdp state = new StateObjectUdp();
+                state.sock = sc;
+                state.remoteEndPoint = point;
+                if (this.pfnReceivingCallBack == null)
+                {
+                    this.pfnReceivingCallBack = new AsyncCallback(this.OnUDPDataReceived);
+                }
+                // A datagram larger than the 0x10000-byte buffer does not fit, and the receive
+                // fails with a SocketException.
+                sc.BeginReceiveFrom(state.dataBuffer, 0, 0x10000, SocketFlags.None, ref point, this.pfnReceivingCallBack, state);
+            }
+            catch (SocketException exception)
+            {
+                Console.WriteLine(exception.Message);
+            }
+        }
+
+        public Socket m_socket
+        {
+            get
+            {
+                return this.m_sock;
+            }
+        }
+
+        public class StateObjectUdp
+        {
+            public const int BUFFER_SIZE = 0x10000;
+            public byte[] dataBuffer = new byte[0x10000];
+            public EndPoint remoteEndPoint;
+            public Socket sock = null;
+        }
+    }
+
+    public interface DataOutput
+    {
+        void AddSubscriber(MassletDataReadyEventHandler subs, bool bAdd);
+    }
+}
