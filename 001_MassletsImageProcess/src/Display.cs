@@ -4,15 +4,6 @@ using System.Drawing;
 
 namespace Masslets.ImageProcess
 {
-    public interface DataOutput {
-        void AddSubscriber(MassletDataReadyEventHandler subs, bool bAdd);
-    }
-
-    interface DataInput
-    {
-        MassletDataReadyEventHandler GetSubscriber();
-    }
-
     public class Display:Masslet, DataOutput, DataInput
     {
         private IntPtr m_dispHandle;

@@ -1,15 +1,15 @@
 using System;
-using Masslets.Masslet;
+using Masslets;
 using System.Net;
 using System.Net.Sockets;
 
 namespace Masslets.UDPClient
 {
-    public class UDPClient: Masslet.Masslet,DataInput 
+    public class UDPClient: Masslet,DataInput 
     {
         private Socket m_localSocket;
         private EndPoint[] m_remoteEndPoints;
-        public Masslet.Masslet.MassletDataReadyEventHandler DataRequestHandler;
+        public MassletDataReadyEventHandler DataRequestHandler;
 
         public UDPClient()
         {
@@ -20,7 +20,7 @@ namespace Masslets.UDPClient
         /// <summary>
         /// Creates the handler once and returns that same delegate on every later call.
         /// </summary>
-        Masslet.Masslet.MassletDataReadyEventHandler DataInput.GetSubscriber()
+        MassletDataReadyEventHandler DataInput.GetSubscriber()
         {
             if (DataRequestHandler == null)
                 DataRequestHandler = new MassletDataReadyEventHandler(DataReceiveCallBack);
@@ -64,6 +64,6 @@ namespace Masslets.UDPClient
     }
     interface DataInput
     {
-        Masslet.Masslet.MassletDataReadyEventHandler GetSubscriber();
+        MassletDataReadyEventHandler GetSubscriber();
     }
 }

@@ -67,14 +67,14 @@ namespace MySocket
             m_sock.Bind(ipEndPoint);
             m_sock.Listen(MAX_CLIENT_NUMBER);
             AsyncCallback pfnClientConnect = new AsyncCallback(OnTCPClientConnect);
-            m_sock.BeginAccept(pfnClientConnect, null);
+            m_sock.BeginAccept(pfnClientConnect, m_sock);
         }
         public void OnTCPClientConnect(IAsyncResult asyn)
         {
             try
             {
                 StateObjectTcp sockPkt = new StateObjectTcp();
-                sockPkt.sock = m_sock.EndAccept(asyn);
+                sockPkt.sock = ((Socket)asyn.AsyncState).EndAccept(asyn);
                 sockPkt.seq = 0;
                 // A connect is signalled as seq 0 with null data; handlers must check for null
                 // before reading m_msg.
@@ -83,7 +83,7 @@ namespace MySocket
                 // handler that blocks delays further connects.
                 WaitForTCPData(sockPkt);
                 AsyncCallback pfnClientConnect = new AsyncCallback(OnTCPClientConnect);
-                m_sock.BeginAccept(pfnClientConnect, null);
+                m_sock.BeginAccept(pfnClientConnect, m_sock);
  
             }
             catch (ObjectDisposedException)

@@ -10,12 +10,12 @@ using System.Timers;
 
 namespace MassTools.AvailableBW3
 {
-    public class AvailableBW3 : MassTool.MassTool
+    public class AvailableBW3 : MassTool
     {
         private const int UDPEchoPort = 8521;
         private const int UDPEAckPort = 8522;
 
-        public event MassTool.MassTool.MassToolDataReadyEventHandler DataReadyEvent;
+        public event MassToolDataReadyEventHandler DataReadyEvent;
 
         private int m_nPacketSize = 64;
         private int m_nPacketNum = 3;
@@ -154,7 +154,7 @@ namespace MassTools.AvailableBW3
             }
         }
 
-        public void AddSubscriber(MassTool.MassTool.MassToolDataReadyEventHandler handler)
+        public void AddSubscriber(MassToolDataReadyEventHandler handler)
         {
             DataReadyEvent += handler;
         }
@@ -189,18 +189,18 @@ namespace MassTools.AvailableBW3
                     if (totalMillSecond > m_nPacketNum * m_nInterval)
                     {
                         // transmission failure, e.g. Network congestion etc.
-                        this.DataReadyEvent(this, new MassTool.MassToolEventArgs(8.0));
+                        this.DataReadyEvent(this, new MassToolEventArgs(8.0));
                     }
                     else
                     {
                         // transmission success
-                        this.DataReadyEvent(this, new MassTool.MassToolEventArgs(12.0));
+                        this.DataReadyEvent(this, new MassToolEventArgs(12.0));
                     }
 
                 }
                 else
                 {
-                    this.DataReadyEvent(this, new MassTool.MassToolEventArgs(8.0));
+                    this.DataReadyEvent(this, new MassToolEventArgs(8.0));
                 }
 
             }

@@ -1,4 +1,4 @@
-using Masslets.Masslet;
+using Masslets;
 namespace Masslets.UDPServer
 {
 	/// <summary>
@@ -6,6 +6,6 @@ namespace Masslets.UDPServer
 	/// </summary>
 	public interface DataOutput
 	{
-		void AddSubscriber(Masslets.Masslet.Masslet.MassletDataReadyEventHandler subs,bool bAdd);
+		void AddSubscriber(MassletDataReadyEventHandler subs,bool bAdd);
 	}
 }

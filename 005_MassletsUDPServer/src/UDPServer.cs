@@ -2,12 +2,12 @@ using System;
 using System.Net.Sockets;
 using System.Net;
 using System.Runtime.CompilerServices;
-using Masslets.Masslet;
+using Masslets;
 using System.Diagnostics;
 
 namespace Masslets.UDPServer
 {
-	public class UDPServer : Masslets.Masslet.Masslet, DataOutput
+	public class UDPServer : Masslet, DataOutput
 	{
 	    public const int PORTVIDEO = 5365;
 	    public const int PORTAUDIO = 5366;

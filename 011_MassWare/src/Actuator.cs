@@ -1,4 +1,5 @@
 using System;
+using static MassWare.MassWare;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Collections;

@@ -1,4 +1,5 @@
 using System;
+using static MassWare.MassWare;
 using System.IO;
 using System.Xml;
 using System.Collections;

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using Masslets;
+using Masslets.ImageProcess;
+using Xunit;
+
+public class MassletTests
+{
+    static byte[] Take(BlockingCollection<byte[]> got, int ms = 5000)
+    {
+        byte[] d;
+        Assert.True(got.TryTake(out d, ms), "nothing arrived");
+        return d;
+    }
+
+    static void ReceivesEachDatagramUntilStopped(Masslet m, Action<MassletDataReadyEventHandler> subscribe, int port)
+    {
+        var got = new BlockingCollection<byte[]>();
+        subscribe((s, e) => got.Add(e.mData));
+        m.Start();
+        using (var c = new UdpClient())
+        {
+            c.Send(new byte[] { 1, 2, 3 }, 3, "127.0.0.1", port);
+            c.Send(new byte[] { 4, 5 }, 2, "127.0.0.1", port);
+            Assert.Equal(new byte[] { 1, 2, 3 }, Take(got));
+            Assert.Equal(new byte[] { 4, 5 }, Take(got));
+            m.Stop();
+            c.Send(new byte[] { 6 }, 1, "127.0.0.1", port);
+            byte[] d;
+            Assert.False(got.TryTake(out d, 500));
+        }
+    }
+
+    [Fact]
+    public void ImageReceiverHandsEachDatagramOnAndStops()
+    {
+        var r = new ImageReceiver(5365);
+        ReceivesEachDatagramUntilStopped(r, h => ((Masslets.ImageProcess.DataOutput)r).AddSubscriber(h, true), 5365);
+    }
+
+    [Fact]
+    public void UDPServerMassletHandsEachDatagramOnAndStops()
+    {
+        var r = new Masslets.UDPServer.UDPServer();
+        ReceivesEachDatagramUntilStopped(r, h => ((Masslets.UDPServer.DataOutput)r).AddSubscriber(h, true), 7788);
+    }
+
+    static void SendsEachBufferToEveryDestination(Action<EndPoint[]> setDestinations, MassletDataReadyEventHandler input)
+    {
+        using (var a = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        using (var b = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            a.Client.ReceiveTimeout = b.Client.ReceiveTimeout = 5000;
+            setDestinations(new EndPoint[] { a.Client.LocalEndPoint, b.Client.LocalEndPoint });
+            input(null, new MassletEventArgs(new byte[] { 7, 8 }));
+            input(null, new MassletEventArgs(new byte[] { 9 }));
+            IPEndPoint from = null;
+            foreach (var c in new[] { a, b })
+            {
+                Assert.Equal(new byte[] { 7, 8 }, c.Receive(ref from));
+                Assert.Equal(new byte[] { 9 }, c.Receive(ref from));
+            }
+        }
+    }
+
+    [Fact]
+    public void ImageSenderSendsEachBufferToEveryDestination()
+    {
+        var s = new ImageSender();
+        SendsEachBufferToEveryDestination(s.SetDestinations, s.DataReceiveCallBack);
+    }
+
+    [Fact]
+    public void UDPClientMassletSendsEachBufferToEveryDestination()
+    {
+        var s = new Masslets.UDPClient.UDPClient();
+        SendsEachBufferToEveryDestination(s.SetDestinations, s.DataReceiveCallBack);
+    }
+
+    [Fact]
+    public void DisplayDrawsEachFrameAndHandsItsBytesOn()
+    {
+        byte[] frame;
+        using (var bmp = new Bitmap(8, 8))
+        using (var ms = new MemoryStream())
+        {
+            using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Red);
+            bmp.Save(ms, ImageFormat.Png);
+            frame = ms.ToArray();
+        }
+        using (var form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) })
+        {
+            var box = new PictureBox { Width = 64, Height = 48 };
+            form.Controls.Add(box);
+            form.Show();
+            Application.DoEvents();
+            var d = new Display(box.Handle, 64, 48);
+            var got = new BlockingCollection<byte[]>();
+            ((Masslets.ImageProcess.DataOutput)d).AddSubscriber((s, e) => got.Add(e.mData), true);
+
+            d.DataReceiveCallBack(null, new MassletEventArgs(frame));
+
+            Assert.Equal(frame, Take(got));
+            using (var shot = new Bitmap(64, 48))
+            {
+                using (var g = Graphics.FromImage(shot)) g.CopyFromScreen(box.PointToScreen(Point.Empty), Point.Empty, shot.Size);
+                Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(32, 24).ToArgb());
+            }
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using MySocket;
+using Xunit;
+
+public class MySocketTests
+{
+    static T Take<T>(BlockingCollection<T> got)
+    {
+        T v;
+        Assert.True(got.TryTake(out v, 5000), "nothing arrived");
+        return v;
+    }
+
+    [Fact]
+    public void TCPServerAndClientReportTheConnectAndDataBothWays()
+    {
+        var server = new TCPServer(5367);
+        var atServer = new BlockingCollection<TCPSocketEventArgs>();
+        var atClient = new BlockingCollection<TCPSocketEventArgs>();
+        server.ReceivedMessage += (s, e) => atServer.Add(e);
+        server.Start();
+        var client = new TCPClient(IPAddress.Loopback, 5367);
+        TCPSocketEventArgs connect = null;
+        client.ReceivedMessage += (s, e) => atClient.Add(e);
+        client.Start();
+        try
+        {
+            connect = Take(atServer);
+            Assert.Equal(0, connect.m_seq);
+            Assert.Null(connect.m_msg);
+            Assert.Equal(0, Take(atClient).m_seq);
+
+            client.Send(Encoding.ASCII.GetBytes("hello"));
+            var up = Take(atServer);
+            Assert.Equal(1, up.m_seq);
+            Assert.Equal("hello", Encoding.ASCII.GetString(up.m_msg));
+
+            up.m_sock.Send(Encoding.ASCII.GetBytes("back"));
+            var down = Take(atClient);
+            Assert.Equal(1, down.m_seq);
+            Assert.Equal("back", Encoding.ASCII.GetString(down.m_msg));
+        }
+        finally
+        {
+            client.Close();
+            if (connect != null) connect.m_sock.Close();
+            server.Close();
+        }
+    }
+
+    [Fact]
+    public void UDPServerReportsEachDatagramWithItsSender()
+    {
+        var server = new MySocket.UDPServer(5368);
+        var got = new BlockingCollection<UDPSocketEventArgs>();
+        server.ReceivedMessage += (s, e) => got.Add(e);
+        server.Start();
+        try
+        {
+            using (var c = new UdpClient())
+            {
+                c.Send(new byte[] { 1, 2 }, 2, "127.0.0.1", 5368);
+                c.Send(new byte[] { 3 }, 1, "127.0.0.1", 5368);
+            }
+            var first = Take(got);
+            Assert.Equal(new byte[] { 1, 2 }, first.m_data);
+            Assert.Equal("127.0.0.1", first.m_strIp);
+            Assert.Equal(new byte[] { 3 }, Take(got).m_data);
+        }
+        finally { server.Close(); }
+    }
+}
