@@ -12,7 +12,7 @@ using Xunit;
 
 public class MassletTests
 {
-    static byte[] Take(BlockingCollection<byte[]> got, int ms = 5000)
+    internal static byte[] Take(BlockingCollection<byte[]> got, int ms = 5000)
     {
         byte[] d;
         Assert.True(got.TryTake(out d, ms), "nothing arrived");
@@ -83,23 +83,37 @@ public class MassletTests
         SendsEachBufferToEveryDestination(s.SetDestinations, s.DataReceiveCallBack);
     }
 
-    [Fact]
-    public void DisplayDrawsEachFrameAndHandsItsBytesOn()
+    // A red PNG frame, as a camera masslet would send it.
+    internal static byte[] Frame()
     {
-        byte[] frame;
         using (var bmp = new Bitmap(8, 8))
         using (var ms = new MemoryStream())
         {
             using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Red);
             bmp.Save(ms, ImageFormat.Png);
-            frame = ms.ToArray();
+            return ms.ToArray();
         }
-        using (var form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) })
+    }
+
+    // A shown window at the screen's corner with a 64 x 48 picture box.
+    internal static PictureBox Window(Form form)
+    {
+        form.StartPosition = FormStartPosition.Manual;
+        form.Location = new Point(0, 0);
+        var box = new PictureBox { Width = 64, Height = 48 };
+        form.Controls.Add(box);
+        form.Show();
+        Application.DoEvents();
+        return box;
+    }
+
+    [Fact]
+    public void DisplayDrawsEachFrameAndHandsItsBytesOn()
+    {
+        byte[] frame = Frame();
+        using (var form = new Form())
         {
-            var box = new PictureBox { Width = 64, Height = 48 };
-            form.Controls.Add(box);
-            form.Show();
-            Application.DoEvents();
+            var box = Window(form);
             var d = new Display(box.Handle, 64, 48);
             var got = new BlockingCollection<byte[]>();
             ((Masslets.ImageProcess.DataOutput)d).AddSubscriber((s, e) => got.Add(e.mData), true);

@@ -231,6 +231,7 @@ namespace MassWare
 			m_xReader.ReadStartElement("name");
 			string name = m_xReader.ReadString().Trim();
 			m_xReader.ReadEndElement();
+			m_mto.name = name;
 
 			m_xReader.ReadStartElement("vtype");
 			string vtype = m_xReader.ReadString().Trim();
@@ -748,7 +749,7 @@ namespace MassWare
 						{							
 							// Outputs are keyed by the target's name, inputs by the source's; a
 							// second link between the same pair throws in Add.
-							lmro.tbOutput.Add(rmro.name, rc);
+							lmro.tbOutput.Add(rmro.name, lc);
 							if (lpos != -1)
 								masslets[lpos] = lmro;
 							else
@@ -756,7 +757,7 @@ namespace MassWare
 						}
 						if (rhs.Length > 1)
 						{
-							rmro.tbInput.Add(lmro.name, lc);
+							rmro.tbInput.Add(lmro.name, rc);
 							if (rpos != -1)
 								masslets[rpos] = rmro;
 							else

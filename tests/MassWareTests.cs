@@ -1,0 +1,151 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using MassWare;
+using Xunit;
+
+// MassWare driven as an application drives it, on the decision files beside MassWare.dll.
+public class MassWareTests
+{
+    const string DISPLAY = "Masslets.ImageProcess.Display";
+
+    static void Send(byte[] d, int port)
+    {
+        using (var c = new UdpClient()) c.Send(d, d.Length, "127.0.0.1", port);
+    }
+
+    [Fact]
+    public void DecisionFileStartsAndItsChainDeliversToTheApplication()
+    {
+        var mw = new MassWare.MassWare("chain.xml");
+        var got = new BlockingCollection<byte[]>();
+        MassWare.MassWare.AppDataReadyEventHandler h = (s, e) => got.Add(e.mData);
+        MassWare.MassWare.AppDataReadyEvent += h;
+        using (var form = new Form())
+        {
+            try
+            {
+                var box = MassletTests.Window(form);
+                mw.Initialize();
+                mw.SetAppParameter(DISPLAY, "SetDisplayInf", new object[] { box.Handle, 64, 48 });
+                Assert.True(mw.Start());
+                var frame = MassletTests.Frame();
+                Send(frame, 5365);
+                Assert.Equal(frame, MassletTests.Take(got));
+            }
+            finally
+            {
+                MassWare.MassWare.AppDataReadyEvent -= h;
+                mw.Dispose();
+            }
+        }
+    }
+
+    [Fact]
+    public void ConditionSwitchesTheChainAndAppParametersReachToolAndMasslet()
+    {
+        var mw = new MassWare.MassWare("chain.xml");
+        var changes = new BlockingCollection<MassWareArchEventArgs>();
+        mw.AddArchSubscriber((s, e) => changes.Add(e));
+        using (var dest = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            try
+            {
+                dest.Client.ReceiveTimeout = 5000;
+                mw.Initialize();
+                // The file's 60 s interval would not switch within the wait below.
+                mw.SetAppParameter("MassTools.DeviceAwareness.AvailableMemory.AvailableMemory", "SetInterval", new object[] { 50 });
+                mw.SetAppParameter("Masslets.ImageProcess.ImageSender", "SetDestinations", new object[] { new EndPoint[] { dest.Client.LocalEndPoint } });
+                mw.Start();
+                MassWareArchEventArgs e;
+                Assert.True(changes.TryTake(out e, 5000));
+                Assert.Equal(MassWareArchEventArgs.PROACTIVE_CHANGE, e.mType);
+                Assert.Equal("ImageReceiver -> ImageSender", e.mMessage);
+                Send(new byte[] { 1, 2, 3 }, 5365);
+                IPEndPoint from = null;
+                Assert.Equal(new byte[] { 1, 2, 3 }, dest.Receive(ref from));
+            }
+            finally { mw.Dispose(); }
+        }
+    }
+
+    // socket.xml: the UDPServer masslet (7788) feeds Socket; the peer's reactive chain is Display -> Application.
+    // This machine is its own peer: requests, replies and payloads all cross UDP port 9730.
+    static void WithSyncedSelf(System.Action<MassWare.MassWare, BlockingCollection<byte[]>, BlockingCollection<MassWareArchEventArgs>> body)
+    {
+        var mw = new MassWare.MassWare("socket.xml");
+        var got = new BlockingCollection<byte[]>();
+        var changes = new BlockingCollection<MassWareArchEventArgs>();
+        MassWare.MassWare.AppDataReadyEventHandler h = (s, e) => got.Add(e.mData);
+        MassWare.MassWare.AppDataReadyEvent += h;
+        mw.AddArchSubscriber((s, e) => changes.Add(e));
+        using (var form = new Form())
+        {
+            try
+            {
+                var box = MassletTests.Window(form);
+                mw.Initialize();
+                mw.SetAppParameter(DISPLAY, "SetDisplayInf", new object[] { box.Handle, 64, 48 });
+                mw.Start();
+                mw.SyncTo(IPAddress.Loopback);
+                Thread.Sleep(500);
+                body(mw, got, changes);
+            }
+            finally
+            {
+                MassWare.MassWare.AppDataReadyEvent -= h;
+                mw.Dispose();
+            }
+        }
+    }
+
+    [Fact]
+    public void SocketOutputReachesTheSynchronisedPeersReactiveChain()
+    {
+        WithSyncedSelf((mw, got, changes) =>
+        {
+            var frame = MassletTests.Frame();
+            Send(frame, 7788);
+            Assert.Equal(frame, MassletTests.Take(got));
+            MassWareArchEventArgs e;
+            Assert.True(changes.TryTake(out e, 1000));
+            Assert.Equal(MassWareArchEventArgs.REACTIVE_CHANGE, e.mType);
+            Assert.Equal("Display", e.mMessage);
+
+            // The peer's exit removes it: the output reaches nobody.
+            Send(new byte[] { Architecture.SYNCHRONIZATION_EXIT }, 9730);
+            Thread.Sleep(300);
+            Send(frame, 7788);
+            byte[] d;
+            Assert.False(got.TryTake(out d, 500));
+
+            // A payload for a reactive chain the peer lacks is answered with an ask, and the sync is made again.
+            var payload = new byte[frame.Length + 1];
+            frame.CopyTo(payload, 1);
+            Send(payload, 9730);
+            Thread.Sleep(500);
+            Send(frame, 7788);
+            Assert.Equal(frame, MassletTests.Take(got));
+        });
+    }
+
+    [Fact]
+    public void PauseReceivingHoldsPeerDataUntilResumed()
+    {
+        WithSyncedSelf((mw, got, changes) =>
+        {
+            var frame = MassletTests.Frame();
+            mw.PauseReceiving();
+            // The pause takes effect after the next datagram.
+            Send(frame, 7788);
+            MassletTests.Take(got);
+            Send(frame, 7788);
+            byte[] d;
+            Assert.False(got.TryTake(out d, 500));
+            mw.ResumeReceiving();
+            Assert.Equal(frame, MassletTests.Take(got));
+        });
+    }
+}
