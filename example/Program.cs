@@ -11,6 +11,7 @@ static class Program
     [STAThread]
     static void Main(string[] args)
     {
+        WindowsHost.Start();
         IPAddress peer = args.Length > 0 ? IPAddress.Parse(args[0]) : null;
         IPAddress dest = peer ?? IPAddress.Loopback;
 
@@ -29,6 +30,9 @@ static class Program
         mw.SetAppParameter("Masslets.ImageProcess.Display", "SetDisplayInf", new object[] { box.Handle, box.Width, box.Height });
         mw.SetAppParameter("Masslets.ImageProcess.ImageSender", "SetDestinations", new object[] { new EndPoint[] { new IPEndPoint(dest, 5366) } });
         mw.SetAppParameter("Masslets.UDPClient.UDPClient", "SetDestinations", new object[] { new EndPoint[] { new IPEndPoint(dest, 7789) } });
+        mw.SetAppParameter("MassTools.DeviceAwareness.AvailableCPU.AvailableCPU", "GetTotalCPUSpeed", null);
+        mw.SetAppParameter("MassTools.DeviceAwareness.AvailableCPU.AvailableCPU", "GetCPURegkeyInfo", null);
+        mw.SetAppParameter("MassTools.DeviceAwareness.AvailableMemory.AvailableMemory", "GetTotalMemorySize", null);
         mw.Start();
         if (peer != null)
             mw.SyncTo(peer);

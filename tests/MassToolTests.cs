@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
 using MassTools;
 using MassTools.AvailableBW3;
 using MassTools.DeviceAwareness.AvailableCPU;
@@ -8,6 +11,27 @@ using Xunit;
 
 public class MassToolTests
 {
+    public MassToolTests()
+    {
+        WindowsHost.Start();
+    }
+
+    static string Printed(Action job)
+    {
+        var w = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(w);
+        try { job(); }
+        finally { Console.SetOut(console); }
+        return w.ToString();
+    }
+
+    // A /proc/meminfo figure in kB.
+    static long MemInfo(string key)
+    {
+        return long.Parse(File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith(key + ":")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
+    }
+
     static double Take(BlockingCollection<double> got, int ms = 10000)
     {
         double v;
@@ -49,7 +73,7 @@ public class MassToolTests
     }
 
     [Fact]
-    public void AvailableMemoryDeliversReadingsOnItsTimerUntilStopped()
+    public void AvailableMemoryReadsThisMachinesAvailableMemoryUntilStopped()
     {
         var got = new BlockingCollection<double>();
         var m = new AvailableMemory();
@@ -57,11 +81,36 @@ public class MassToolTests
         m.DataReadyEvent += (s, e) => got.Add(e.mValue);
         m.Start();
         Take(got);
-        Take(got);
+        Assert.InRange(Take(got), MemInfo("MemAvailable") / 1024 * 0.9, MemInfo("MemAvailable") / 1024 * 1.1);
         m.Stop();
         System.Threading.Thread.Sleep(300);
         while (got.Count > 0) Take(got);
         double v;
         Assert.False(got.TryTake(out v, 500));
+    }
+
+    [Fact]
+    public void AvailableCPUGivesThisMachinesProcessorIdAndSpeed()
+    {
+        var cpu = new AvailableCPU();
+        string id = cpu.GetProcessorID();
+        Assert.Matches("^[0-9A-F]{16}$", id);
+        Assert.NotEqual(new string('0', 16), id);
+        const string MIDR = "/sys/devices/system/cpu/cpu0/regs/identification/midr_el1";
+        if (File.Exists(MIDR))
+            Assert.Equal(Convert.ToUInt64(File.ReadAllText(MIDR).Trim(), 16), Convert.ToUInt64(id, 16));
+        Assert.Matches(@"Current CPU Speed = \d+ MHz", Printed(cpu.GetTotalCPUSpeed));
+    }
+
+    [Fact]
+    public void AvailableCPUPrintsTheRegistrysProcessorLine()
+    {
+        Assert.Matches(@"^You have a \S+.* running at \d* MHz\.", Printed(new AvailableCPU().GetCPURegkeyInfo));
+    }
+
+    [Fact]
+    public void AvailableMemoryPrintsThisMachinesTotalMemory()
+    {
+        Assert.Contains("Total Memory Size = " + MemInfo("MemTotal") * 1024 + " Bytes", Printed(new AvailableMemory().GetTotalMemorySize));
     }
 }

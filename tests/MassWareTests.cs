@@ -92,6 +92,9 @@ public class MassWareTests
                 mw.SyncTo(IPAddress.Loopback);
                 Thread.Sleep(500);
                 body(mw, got, changes);
+                // The peer leaves first, so Dispose does not send its exit to itself while reading its peer list.
+                Send(new byte[] { Architecture.SYNCHRONIZATION_EXIT }, 9730);
+                Thread.Sleep(300);
             }
             finally
             {
