@@ -52,6 +52,22 @@ public class MySocketTests
     }
 
     [Fact]
+    public void TCPServerClosedByItsConnectHandlerStopsAccepting()
+    {
+        var server = new TCPServer(5367);
+        var atServer = new BlockingCollection<TCPSocketEventArgs>();
+        server.ReceivedMessage += (s, e) => { atServer.Add(e); server.Close(); };
+        server.Start();
+        var client = new TCPClient(IPAddress.Loopback, 5367);
+        try
+        {
+            Take(atServer).m_sock.Close();
+            Assert.Throws<SocketException>(() => new TCPClient(IPAddress.Loopback, 5367));
+        }
+        finally { client.Close(); }
+    }
+
+    [Fact]
     public void UDPServerReportsEachDatagramWithItsSender()
     {
         var server = new MySocket.UDPServer(5368);

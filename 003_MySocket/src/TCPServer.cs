@@ -83,7 +83,7 @@ namespace MySocket
                 // handler that blocks delays further connects.
                 WaitForTCPData(sockPkt);
                 AsyncCallback pfnClientConnect = new AsyncCallback(OnTCPClientConnect);
-                m_sock.BeginAccept(pfnClientConnect, m_sock);
+                ((Socket)asyn.AsyncState).BeginAccept(pfnClientConnect, asyn.AsyncState);
  
             }
             catch (ObjectDisposedException)
