@@ -56,7 +56,7 @@ public class MySocketTests
     {
         var server = new TCPServer(5367);
         var atServer = new BlockingCollection<TCPSocketEventArgs>();
-        server.ReceivedMessage += (s, e) => { atServer.Add(e); server.Close(); };
+        server.ReceivedMessage += (s, e) => { server.Close(); atServer.Add(e); };
         server.Start();
         var client = new TCPClient(IPAddress.Loopback, 5367);
         try
