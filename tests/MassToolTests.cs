@@ -32,13 +32,6 @@ public class MassToolTests
         return long.Parse(File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith(key + ":")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
     }
 
-    static double Take(BlockingCollection<double> got, int ms = 10000)
-    {
-        double v;
-        Assert.True(got.TryTake(out v, ms), "no reading arrived");
-        return v;
-    }
-
     [Fact]
     public void AvailableBW3MeasuresAgainstItsOwnEcho()
     {
@@ -50,7 +43,7 @@ public class MassToolTests
             t.SetInterval(100);
             t.AddSubscriber((s, e) => got.Add(e.mValue));
             t.Start();
-            Assert.Equal(12.0, Take(got));
+            Assert.Equal(12.0, MassletTests.Take(got, 10000));
             t.Stop();
         }
         finally { t.Dispose(); }
@@ -64,11 +57,11 @@ public class MassToolTests
         var cpu = new AvailableCPU();
         bw.AddSubscriber((s, e) => got.Add(e.mValue));
         bw.Start();
-        Assert.Equal(5.38, Take(got));
+        Assert.Equal(5.38, MassletTests.Take(got, 10000));
         bw.Stop();
         cpu.AddSubscriber((s, e) => got.Add(e.mValue));
         cpu.Start();
-        Assert.Equal(0.7, Take(got));
+        Assert.Equal(0.7, MassletTests.Take(got, 10000));
         cpu.Stop();
     }
 
@@ -80,11 +73,11 @@ public class MassToolTests
         m.SetInterval(100);
         m.DataReadyEvent += (s, e) => got.Add(e.mValue);
         m.Start();
-        Take(got);
-        Assert.InRange(Take(got), MemInfo("MemAvailable") / 1024 * 0.9, MemInfo("MemAvailable") / 1024 * 1.1);
+        MassletTests.Take(got, 10000);
+        Assert.InRange(MassletTests.Take(got, 10000), MemInfo("MemAvailable") / 1024 * 0.9, MemInfo("MemAvailable") / 1024 * 1.1);
         m.Stop();
         System.Threading.Thread.Sleep(300);
-        while (got.Count > 0) Take(got);
+        while (got.Count > 0) MassletTests.Take(got, 10000);
         double v;
         Assert.False(got.TryTake(out v, 500));
     }

@@ -12,11 +12,11 @@ using Xunit;
 
 public class MassletTests
 {
-    internal static byte[] Take(BlockingCollection<byte[]> got, int ms = 5000)
+    internal static T Take<T>(BlockingCollection<T> got, int ms = 5000)
     {
-        byte[] d;
-        Assert.True(got.TryTake(out d, ms), "nothing arrived");
-        return d;
+        T v;
+        Assert.True(got.TryTake(out v, ms), "nothing arrived");
+        return v;
     }
 
     static void ReceivesEachDatagramUntilStopped(Masslet m, Action<MassletDataReadyEventHandler> subscribe, int port)

@@ -7,13 +7,6 @@ using Xunit;
 
 public class MySocketTests
 {
-    static T Take<T>(BlockingCollection<T> got)
-    {
-        T v;
-        Assert.True(got.TryTake(out v, 5000), "nothing arrived");
-        return v;
-    }
-
     [Fact]
     public void TCPServerAndClientReportTheConnectAndDataBothWays()
     {
@@ -28,18 +21,18 @@ public class MySocketTests
         client.Start();
         try
         {
-            connect = Take(atServer);
+            connect = MassletTests.Take(atServer);
             Assert.Equal(0, connect.m_seq);
             Assert.Null(connect.m_msg);
-            Assert.Equal(0, Take(atClient).m_seq);
+            Assert.Equal(0, MassletTests.Take(atClient).m_seq);
 
             client.Send(Encoding.ASCII.GetBytes("hello"));
-            var up = Take(atServer);
+            var up = MassletTests.Take(atServer);
             Assert.Equal(1, up.m_seq);
             Assert.Equal("hello", Encoding.ASCII.GetString(up.m_msg));
 
             up.m_sock.Send(Encoding.ASCII.GetBytes("back"));
-            var down = Take(atClient);
+            var down = MassletTests.Take(atClient);
             Assert.Equal(1, down.m_seq);
             Assert.Equal("back", Encoding.ASCII.GetString(down.m_msg));
         }
@@ -61,7 +54,7 @@ public class MySocketTests
         var client = new TCPClient(IPAddress.Loopback, 5367);
         try
         {
-            Take(atServer).m_sock.Close();
+            MassletTests.Take(atServer).m_sock.Close();
             Assert.Throws<SocketException>(() => new TCPClient(IPAddress.Loopback, 5367));
         }
         finally { client.Close(); }
@@ -81,10 +74,10 @@ public class MySocketTests
                 c.Send(new byte[] { 1, 2 }, 2, "127.0.0.1", 5368);
                 c.Send(new byte[] { 3 }, 1, "127.0.0.1", 5368);
             }
-            var first = Take(got);
+            var first = MassletTests.Take(got);
             Assert.Equal(new byte[] { 1, 2 }, first.m_data);
             Assert.Equal("127.0.0.1", first.m_strIp);
-            Assert.Equal(new byte[] { 3 }, Take(got).m_data);
+            Assert.Equal(new byte[] { 3 }, MassletTests.Take(got).m_data);
         }
         finally { server.Close(); }
     }
