@@ -37,6 +37,10 @@ namespace System.Management
         {
             return new ManagementObjectCollection(m_query.m_class);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementClass
@@ -153,6 +157,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return m_objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 

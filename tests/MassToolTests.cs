@@ -39,8 +39,12 @@ public class MassToolTests
         try
         {
             var got = new BlockingCollection<double>();
-            t.SetRemoteAddr("127.0.0.1");
             t.SetInterval(100);
+            // With no echo partner nor subscriber yet, the polls time out with no one to tell.
+            t.Start();
+            System.Threading.Thread.Sleep(1000);
+            t.Stop();
+            t.SetRemoteAddr("127.0.0.1");
             t.AddSubscriber((s, e) => got.Add(e.mValue));
             t.Start();
             Assert.Equal(12.0, MassletTests.Take(got, 10000));
@@ -50,19 +54,29 @@ public class MassToolTests
     }
 
     [Fact]
-    public void AvailableBWAndAvailableCPUDeliverTheirReadings()
+    public void AvailableBWAndAvailableCPUDeliverTheirReadingsAndRestart()
     {
         var got = new BlockingCollection<double>();
         var bw = new AvailableBW();
         var cpu = new AvailableCPU();
+        // A run with no subscriber yet, stopped, then a run that is heard.
+        bw.Start();
+        System.Threading.Thread.Sleep(300);
+        bw.Stop();
         bw.AddSubscriber((s, e) => got.Add(e.mValue));
         bw.Start();
         Assert.Equal(5.38, MassletTests.Take(got, 10000));
         bw.Stop();
+        cpu.Start();
+        cpu.Stop();
         cpu.AddSubscriber((s, e) => got.Add(e.mValue));
         cpu.Start();
         Assert.Equal(0.7, MassletTests.Take(got, 10000));
         cpu.Stop();
+        var sensor = new MassTools.EnvironmentAwareness.SensorReader.SerialPortReader();
+        sensor.Start();
+        sensor.Stop();
+        Assert.True(sensor.Start());
     }
 
     [Fact]

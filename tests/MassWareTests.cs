@@ -1,6 +1,11 @@
+using System;
+using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using MassWare;
@@ -44,6 +49,17 @@ public class MassWareTests
     }
 
     [Fact]
+    public void DecisionFileWithAnEmptySectionIsReadOn()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        string xml = Regex.Replace(File.ReadAllText(Path.Combine(dir, "chain.xml")), "<MassTools>.*</MassTools>", "<MassTools></MassTools>", RegexOptions.Singleline);
+        File.WriteAllText(Path.Combine(dir, "notools.xml"), xml.Replace("<expr>mem</expr>", "<expr>1</expr>"));
+        var mw = new MassWare.MassWare("notools.xml");
+        try { Assert.True(mw.Start()); }
+        finally { mw.Dispose(); }
+    }
+
+    [Fact]
     public void ConditionSwitchesTheChainAndAppParametersReachToolAndMasslet()
     {
         var mw = new MassWare.MassWare("chain.xml");
@@ -69,6 +85,24 @@ public class MassWareTests
             }
             finally { mw.Dispose(); }
         }
+    }
+
+    // The reactive chain socket.xml names: Socket -> Display, and on to Application if asked.
+    internal static MassWare.MassWare.MassletReflectObject DisplayFromSocket(bool toApplication)
+    {
+        var m = new MassWare.MassWare.MassletReflectObject();
+        m.name = DISPLAY;
+        m.tbInput = new Hashtable();
+        m.tbOutput = new Hashtable();
+        m.tbparam = new Hashtable();
+        var conn = new MassWare.MassWare.Connector();
+        conn.interf = "Masslets.ImageProcess.DataInput";
+        conn.func = "GetSubscriber";
+        m.tbInput.Add("Socket", conn);
+        conn.interf = "Masslets.ImageProcess.DataOutput";
+        conn.func = "AddSubscriber";
+        if (toApplication) m.tbOutput.Add("Application", conn);
+        return m;
     }
 
     // socket.xml: the UDPServer masslet (7788) feeds Socket; the peer's reactive chain is Display -> Application.
@@ -150,5 +184,59 @@ public class MassWareTests
             mw.ResumeReceiving();
             Assert.Equal(frame, MassletTests.Take(got));
         });
+    }
+
+    [Fact]
+    public void ReactiveChainsKeepTheirPlaceWhenPeersLeaveOrSyncAgain()
+    {
+        WithSyncedSelf((mw, got, changes) =>
+        {
+            var frame = MassletTests.Frame();
+            var payload = new byte[frame.Length + 1];
+            payload[0] = 1;
+            frame.CopyTo(payload, 1);
+            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+            {
+                Action<bool> sync = toApplication =>
+                {
+                    var req = new SyncRequest();
+                    req.Add(0, new List<MassWare.MassWare.MassletReflectObject> { DisplayFromSocket(toApplication) }, Actuator.SYNCTYPE.Sync);
+                    byte[] b = req.ToByteArray();
+                    var packet = new byte[b.Length + 1];
+                    packet[0] = Architecture.SYNCHRONIZATION_REQUEST;
+                    b.CopyTo(packet, 1);
+                    peer.Send(packet, packet.Length, "127.0.0.1", 9730);
+                    Thread.Sleep(300);
+                };
+                // A second peer, entry 1 after this machine's own, first with a chain that keeps its frames.
+                sync(false);
+                peer.Send(payload, payload.Length, "127.0.0.1", 9730);
+                byte[] d;
+                Assert.False(got.TryTake(out d, 500));
+                // It syncs again, now handing frames to the application: the new chain runs.
+                sync(true);
+                peer.Send(payload, payload.Length, "127.0.0.1", 9730);
+                Assert.Equal(frame, MassletTests.Take(got));
+                // This machine leaves; the peer's entry keeps its place.
+                Send(new byte[] { Architecture.SYNCHRONIZATION_EXIT }, 9730);
+                Thread.Sleep(300);
+                peer.Send(payload, payload.Length, "127.0.0.1", 9730);
+                Assert.Equal(frame, MassletTests.Take(got));
+            }
+        });
+    }
+
+    [Fact]
+    public void MassWareUDPServerClosedByItsHandlerStopsQuietly()
+    {
+        var server = new UDPServer(9731);
+        var got = new BlockingCollection<UDPEventArgs>();
+        server.DataReadyEvent += (s, e) => { server.Close(); got.Add(e); };
+        server.Start();
+        Send(new byte[] { 7, 1 }, 9731);
+        Assert.Equal(7, MassletTests.Take(got).m_type);
+        Send(new byte[] { 7, 2 }, 9731);
+        UDPEventArgs more;
+        Assert.False(got.TryTake(out more, 500));
     }
 }

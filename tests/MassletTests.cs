@@ -22,7 +22,8 @@ public class MassletTests
     static void ReceivesEachDatagramUntilStopped(Masslet m, Action<MassletDataReadyEventHandler> subscribe, int port)
     {
         var got = new BlockingCollection<byte[]>();
-        subscribe((s, e) => got.Add(e.mData));
+        // The second datagram's handler stops the masslet; the outer Stop below then finds it stopped.
+        subscribe((s, e) => { got.Add(e.mData); if (e.mData.Length == 2) m.Stop(); });
         m.Start();
         using (var c = new UdpClient())
         {

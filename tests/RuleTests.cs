@@ -20,6 +20,10 @@ public class RuleTests
         Assert.Equal(20, Eval("(2 + 3) * 4"));
         Assert.Equal(3, Eval("10 - 4 - 3"));
         Assert.Equal(1, Eval("8 / 4 - 1"));
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(3, Eval("1.5 * 2")); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
 
         // A tool's readings flow through the expression built on it.
         var tools = new Hashtable();
@@ -40,6 +44,8 @@ public class RuleTests
         Assert.Contains("')' expected", Assert.Throws<Exception>(() => Eval("(2 + 3")).Message);
         Assert.Contains("not defined", Assert.Throws<Exception>(() => Eval("cpu + 1")).Message);
         Assert.Contains("expected", Assert.Throws<Exception>(() => Eval("2 + * 3")).Message);
+        Assert.Contains("unexpected ')'", Assert.Throws<Exception>(() => Eval("(2 + 3))")).Message);
+        Assert.Contains("unexpected '4'", Assert.Throws<Exception>(() => Eval("3 4")).Message);
     }
 
     [Fact]
@@ -98,15 +104,7 @@ public class RuleTests
     [Fact]
     public void PacketReadersRejectTruncatedAndOverLongPackets()
     {
-        var m = new MassWare.MassWare.MassletReflectObject();
-        m.name = "Masslets.ImageProcess.Display";
-        m.tbInput = new Hashtable();
-        m.tbOutput = new Hashtable();
-        m.tbparam = new Hashtable();
-        var conn = new MassWare.MassWare.Connector();
-        conn.interf = "Masslets.ImageProcess.DataInput";
-        conn.func = "GetSubscriber";
-        m.tbInput.Add("Socket", conn);
+        var m = MassWareTests.DisplayFromSocket(false);
         byte[] mb = m.ToByteArray();
         var back = new MassWare.MassWare.MassletReflectObject();
         back.FromByteArray(mb);

@@ -66,6 +66,11 @@ public class TeacherTests
             table.m_strActiveClientIP = "10.0.0.1";
             Assert.Equal(BorderStyle.FixedSingle, b.Record.m_picBox.BorderStyle);
             Assert.Equal(BorderStyle.Fixed3D, a.Record.m_picBox.BorderStyle);
+            // A student with no chat socket, made active, is skipped.
+            table.Add("10.0.0.3", new StudentRecord { m_picBox = new PictureBox() });
+            table.m_strActiveClientIP = "10.0.0.3";
+            table.SendMsg(Ascii("none"));
+            Assert.False(a.HasChat());
             table.m_strActiveClientIP = "All";
             Assert.Equal(BorderStyle.FixedSingle, a.Record.m_picBox.BorderStyle);
 

@@ -53,6 +53,9 @@ namespace Masslets.ImageProcess
             thumbnail = img.GetThumbnailImage(m_width, m_height, null, new System.IntPtr());
             g = Graphics.FromHwnd(m_dispHandle);
             g.DrawImage(thumbnail, 0, 0, m_width, m_height);
+            g.Dispose();
+            thumbnail.Dispose();
+            img.Dispose();
 
             if (DataReadyEvent != null)
             {

@@ -19,9 +19,8 @@ namespace MySocket
         public event ReceivedMsgEventHandler ReceivedMessage;
         public TCPClient(string strIP, int port)       
         {
-            // Takes the first resolved address; if that is IPv6 the InterNetwork socket below
-            // fails to connect.
-            IPAddress clientIP = Dns.GetHostEntry(strIP).AddressList[0];
+            // Takes the first resolved IPv4 address, since the socket below is InterNetwork.
+            IPAddress clientIP = Array.Find(Dns.GetHostEntry(strIP).AddressList, delegate(IPAddress a) { return a.AddressFamily == AddressFamily.InterNetwork; });
             m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IPEndPoint remoteEP = new IPEndPoint(clientIP, port);
             // Blocks the calling thread until the connection succeeds or throws.
@@ -81,12 +80,12 @@ namespace MySocket
                 // reserved for the connect notice.
                 ++obj.seq;
                 int nReadBytes = obj.sock.EndReceive(asyn);
-                // A zero-length read means the server closed the connection, yet the loop keeps
-                // posting receives on that socket.
+                // A zero-length read means the server closed the connection; it is reported as an
+                // empty chunk and no other receive is posted on that socket.
                 byte[] msg = new byte[nReadBytes];
                 for (int i = 0; i < nReadBytes; i++) msg[i] = obj.dataBuffer[i];
                 ReceivedMessage(this, new TCPSocketEventArgs(obj.sock, obj.seq, msg));
-                WaitForTCPData(obj);
+                if (nReadBytes > 0) WaitForTCPData(obj);
             }
             catch (ObjectDisposedException)
             {

@@ -92,6 +92,7 @@ namespace MySocket
             }
             catch (System.Net.Sockets.SocketException se)
             {
+                ((Socket)asyn.AsyncState).BeginAccept(new AsyncCallback(OnTCPClientConnect), asyn.AsyncState);
                 MessageBox.Show(se.Message);
             }
         }
@@ -121,15 +122,16 @@ namespace MySocket
                 // The count goes up before EndReceive, so a read that fails still uses up a
                 // number.
                 ++obj.seq;
-                // Returns 0 when the peer closes; that still raises an event with an empty array
-                // and posts another receive.
+                // Returns 0 when the peer closes; that still raises an event with an empty array,
+                // then the connection is closed and no other receive is posted.
                 int nReadBytes = obj.sock.EndReceive(asyn);
                 byte[] msg = new byte[nReadBytes];
                 for (int i = 0; i < nReadBytes; ++i) msg[i] = obj.dataBuffer[i];
                 // The event hands out the client socket so handlers can tell connections apart and
                 // reply on the same socket.
                 ReceivedMessage(this, new TCPSocketEventArgs(obj.sock, obj.seq, msg));
-                WaitForTCPData(obj);
+                if (nReadBytes > 0) WaitForTCPData(obj);
+                else obj.sock.Close();
 
             }
             catch (ObjectDisposedException)
@@ -138,6 +140,7 @@ namespace MySocket
             }
             catch (System.Net.Sockets.SocketException se)
             {
+                ((StateObjectTcp)asyn.AsyncState).sock.Close();
                 MessageBox.Show(se.Message);
             }
         }

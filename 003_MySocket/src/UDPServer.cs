@@ -93,7 +93,7 @@ namespace MySocket
 
                 // Start listening to the data asynchronously
 
-                m_sock.BeginReceiveFrom(so.dataBuffer, 0, StateObjectUdp.BUFFER_SIZE,
+                sc.BeginReceiveFrom(so.dataBuffer, 0, StateObjectUdp.BUFFER_SIZE,
                                             SocketFlags.None, ref epTemp,
                                             pfnReceivingCallBack,
                                             so);
@@ -137,6 +137,7 @@ namespace MySocket
             }
             catch (System.Net.Sockets.SocketException se)
             {
+                WaitForUDPData(((StateObjectUdp)asyn.AsyncState).sock);
                 MessageBox.Show(se.Message);
             }
         }

@@ -15,7 +15,7 @@ namespace MassTools.AvailableBW3
         private const int UDPEchoPort = 8521;
         private const int UDPEAckPort = 8522;
 
-        public event MassToolDataReadyEventHandler DataReadyEvent;
+        public event MassToolDataReadyEventHandler DataReadyEvent = delegate { };
 
         private int m_nPacketSize = 64;
         private int m_nPacketNum = 3;
@@ -56,9 +56,16 @@ namespace MassTools.AvailableBW3
 			    EndPoint sep = ep;
 			    byte[] buf = new byte[m_nPacketSize];
 
-			    int nRet = mServerSock.ReceiveFrom(buf, ref sep);
+			    try
+			    {
+				    int nRet = mServerSock.ReceiveFrom(buf, ref sep);
 
-			    mServerSock.SendTo(buf, nRet, SocketFlags.None, sep);
+				    mServerSock.SendTo(buf, nRet, SocketFlags.None, sep);
+			    }
+			    catch (SocketException)
+			    {
+				    // an oversized datagram or a peer gone before the echo; wait for the next
+			    }
             }
         }
 
@@ -150,7 +157,7 @@ namespace MassTools.AvailableBW3
                 // it is host name
                 IPHostEntry host = Dns.GetHostEntry(strAddr);
 
-                mRemoteEP = new IPEndPoint(host.AddressList[0], UDPEchoPort);
+                mRemoteEP = new IPEndPoint(Array.Find(host.AddressList, delegate(IPAddress a) { return a.AddressFamily == AddressFamily.InterNetwork; }), UDPEchoPort);
             }
         }
 
@@ -180,8 +187,15 @@ namespace MassTools.AvailableBW3
                     EndPoint sep = ep;
                     byte[] buf = new byte[m_nPacketSize];
 
-                    // receive the response messages
-                    int nRet = mClientSock.ReceiveFrom(buf, ref sep);
+                    // receive the response messages; an unreachable echo port is a lost echo
+                    try
+                    {
+                        int nRet = mClientSock.ReceiveFrom(buf, ref sep);
+                    }
+                    catch (SocketException)
+                    {
+                        continue;
+                    }
 
                     TimeSpan ts = new TimeSpan(DateTime.Now.Ticks - BitConverter.ToInt64(buf, 0));
                     int totalMillSecond = (int)ts.TotalMilliseconds;

@@ -53,7 +53,7 @@ namespace Masslets.UDPServer
 							if(pfnReceivingCallBack == null)
 					pfnReceivingCallBack = new AsyncCallback(OnUDPDataReceived);
 				IAsyncResult asynResult = 
-					m_sock.BeginReceiveFrom(objState.dataBuffer, 0,StateObjectUdp.BUFFER_SIZE, SocketFlags.None, ref remote, 
+					sc.BeginReceiveFrom(objState.dataBuffer, 0,StateObjectUdp.BUFFER_SIZE, SocketFlags.None, ref remote, 
 						pfnReceivingCallBack, (object)objState );
 			}
 			catch(SocketException se)
@@ -82,6 +82,7 @@ namespace Masslets.UDPServer
 			catch(SocketException se)
 			{
 				System.Console.WriteLine(se.Message );
+				WaitForUDPData(((StateObjectUdp)asyn.AsyncState).sock);
 			}
 			
 		}
@@ -95,7 +96,9 @@ namespace Masslets.UDPServer
 				Temp[i] = spk.dataBuffer[i];
 			}
 			
-			m_dataReady(this, new MassletEventArgs(Temp));
+			MassletDataReadyEventHandler dataReady = m_dataReady;
+			if(dataReady != null)
+				dataReady(this, new MassletEventArgs(Temp));
 		}
 		/// <summary>
 		/// Binds on all IPv4 interfaces; a port already in use throws from Bind.

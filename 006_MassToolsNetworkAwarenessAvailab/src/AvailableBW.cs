@@ -4,7 +4,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
 {
     public class AvailableBW : MassTool
     {
-        public event MassToolDataReadyEventHandler DataReadyEvent;
+        public event MassToolDataReadyEventHandler DataReadyEvent = delegate { };
         private Thread m_toolThread  = null;
         public AvailableBW()
         {
@@ -13,7 +13,8 @@ namespace MassTools.NetworkAwareness.AvailableBW
 		
 	    public override bool Start()
 	    {
-		    // A Thread can be started only once, so a second Start on the same instance throws.
+		    // A Thread can be started only once, so each Start runs a new one.
+		    m_toolThread = new Thread(new ThreadStart(MeasureFunc));
 		    m_toolThread.Start();
 		
 		    return true;		
@@ -42,8 +43,6 @@ namespace MassTools.NetworkAwareness.AvailableBW
         
         public void MeasureFunc()
         {
-            // Raising the event with no subscriber throws NullReferenceException on the worker
-            // thread, so AddSubscriber must be called before Start.
             DataReadyEvent(this, new MassToolEventArgs(5.38));
             // Readings go out at 0, 8, 16 … 64 seconds, so the full run takes 64 seconds.
             Thread.Sleep(8000);

@@ -41,7 +41,8 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 					if (mbStarted)
 						return true;
 
-					// The thread is created once, in the constructor, and is not rebuilt here.
+					// A thread can be started only once, so each Start runs a new one.
+					m_toolThread = new Thread(new ThreadStart(MeasureFunc));
 					m_toolThread.Start();
 					mbStarted = true;
 					return true;
@@ -62,7 +63,7 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 					m_nInterval = n;
 				}
 
-				public event MassToolDataReadyEventHandler DataReadyEvent;
+				public event MassToolDataReadyEventHandler DataReadyEvent = delegate { };
 
 				private Thread m_toolThread;
 				private int m_nInterval = 500;	
@@ -120,9 +121,11 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 				// give 4000.
 				speed=speed+Convert.ToDouble(mo.GetPropertyValue("CurrentClockSpeed"));
 			}
+			myCollection.Dispose();
+			myObject.Dispose();
 			Console.WriteLine("Current CPU Speed = "+speed+" MHz");
-			// Divides by 1024, so 2400 MHz prints as 2.34375.
-			Console.WriteLine("Current CPU Speed = "+(speed/1024)+" GHz");
+			// Divides by 1000, so 2400 MHz prints as 2.4.
+			Console.WriteLine("Current CPU Speed = "+(speed/1000)+" GHz");
 		}
 
 		public void GetCPURegkeyInfo()
@@ -132,6 +135,7 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 			rk=rk.OpenSubKey("HARDWARE\\DESCRIPTION\\System\\CentralProcessor\\0");
 			object obj = rk.GetValue("~MHz");
 			object objarc = rk.GetValue("VendorIdentifier");
+			rk.Close();
 	
 			Console.WriteLine("You have a {0} running at {1} MHz.", objarc, obj);
 		}

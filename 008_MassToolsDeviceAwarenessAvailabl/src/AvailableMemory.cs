@@ -102,6 +102,8 @@ namespace MassTools.DeviceAwareness.AvailableMemory
                 // to 17179869184.
                 dSize += Convert.ToDouble(mo.GetPropertyValue("Capacity"));
             }
+            moc.Dispose();
+            searcher.Dispose();
             Console.WriteLine("Total Memory Size = " + dSize + " Bytes");
             Console.WriteLine("Total Memory Size = " + (dSize / 1024 / 1024) + " MB");
         }

@@ -82,6 +82,7 @@ OnDataReceived: Socket has been closed
             catch (SocketException exception)
             {
                 Console.WriteLine(exception.Message);
+                this.WaitForUDPData(((StateObjectUdp) asyn.AsyncState).sock);
             }
         }
 
@@ -94,7 +95,11 @@ OnDataReceived: Socket has been closed
             {
                 dataTemp[i] = spk.dataBuffer[i];
             }
-            this.m_subscribers(this, new MassletEventArgs(dataTemp));
+            MassletDataReadyEventHandler subscribers = this.m_subscribers;
+            if (subscribers != null)
+            {
+                subscribers(this, new MassletEventArgs(dataTemp));
+            }
         }
 
         public void SetPortNumber(int port)

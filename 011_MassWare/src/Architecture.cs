@@ -325,6 +325,8 @@ namespace MassWare
 					// the one to insert already exists or not?
 					for (; idSync < m_listReActs.Count; ++idSync)
 					{
+						if (m_listReActs[idSync] == null)
+							continue;
 						Actuator.AMDestination dest = m_listReActs[idSync].GetFirstDestination();
 						// the remote one was already sent before
 						if (dest.endPoint.Equals(addr) && dest.activeHeader == pair.m_idProActuator)
@@ -335,7 +337,15 @@ namespace MassWare
 					if (idSync == m_listReActs.Count)
 						m_listReActs.Add(act);
 					else
+					{
+						// the running one is replaced: the next payload starts the new one
+						if (idSync == m_idxReActs)
+						{
+							m_listReActs[idSync].Stop(false);
+							m_idxReActs = -1;
+						}
 						m_listReActs[idSync] = act;
+					}
 				}
 
 				reply.Add(pair.m_idProActuator, idSync);
@@ -362,13 +372,20 @@ namespace MassWare
 
 		public void ProcSyncExitInfo(IPAddress addr, byte[] data)
 		{
+			// other peers address their entries by position, so the entry is emptied, not removed
 			for (int i = 0; i < m_listReActs.Count; i++)
 			{
+				if (m_listReActs[i] == null)
+					continue;
 				Actuator.AMDestination dest = m_listReActs[i].GetFirstDestination();
 				if (dest.endPoint.Equals(addr))
 				{
-					m_listReActs.RemoveAt(i);
-					i--;
+					if (i == m_idxReActs)
+					{
+						m_listReActs[i].Stop(false);
+						m_idxReActs = -1;
+					}
+					m_listReActs[i] = null;
 				}
 			}
 
@@ -396,7 +413,7 @@ namespace MassWare
 			// if the char is not in reactive actuator list
 			// maybe the chain of other application (maybe not running yet)
 			// but need reactive actuator information
-			if (m_listReActs == null || idx >= m_listReActs.Count)
+			if (m_listReActs == null || idx >= m_listReActs.Count || m_listReActs[idx] == null)
 			{
 				m_udpC.Send(SYNCHRONIZATION_ASK, null, addr);
 				return;

@@ -45,13 +45,18 @@ namespace MassWare
         public EventExpr Parse()
         {
             m_type = Next();
-            return S();
+            EventExpr ret = S();
+
+            // the whole input must be one expression: only its end, read as "\0", may follow
+            if (m_type != TOKENTYPE.JUNK || m_tok != "\0")
+                throw new System.Exception("expr error: unexpected '" + m_tok + "'.");
+            return ret;
         }
 
         private TOKENTYPE Next()
         {
             if (n_pos == 0)
-                m_ch = m_expr[n_pos++];
+                m_ch = m_expr.Length > 0 ? m_expr[n_pos++] : (char)0;
 
             stripWhite();
             m_tok = "";
@@ -108,7 +113,7 @@ namespace MassWare
             }
             else if ((ch >= '0' && ch <= '9') || ch == '.')
             {
-                m_value = double.Parse(m_tok);
+                m_value = double.Parse(m_tok, System.Globalization.CultureInfo.InvariantCulture);
                 return TOKENTYPE.NUMBER;
             }
             else

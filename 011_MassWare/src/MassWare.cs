@@ -627,14 +627,14 @@ namespace MassWare
 		
 		
 		/// <summary>
-		/// Raised with a null sender because the event is static. The null test and the call read
-		/// the field separately, so a handler removed on another thread between them can cause a
-		/// NullReferenceException.
+		/// Raised with a null sender because the event is static. The null test and the call use
+		/// one copy of the field, so a handler removed on another thread between them is no fault.
 		/// </summary>
 		public static void NotifyApp(byte[] dt)
         {
-            if (AppDataReadyEvent != null)
-                AppDataReadyEvent(null, new AppEventArgs(dt));
+            AppDataReadyEventHandler handler = AppDataReadyEvent;
+            if (handler != null)
+                handler(null, new AppEventArgs(dt));
         }
         
 

@@ -55,14 +55,16 @@ namespace MassWare
         }
         public void Resume()
         {
-            m_bSetPause = false;
-            if (m_bPaused)
+            lock (this)
             {
-                m_bPaused = false;
-                // Uses the stored socket, so Start must have run and Close must not have.
-                WaitForUDPData(m_sock);
+                m_bSetPause = false;
+                if (m_bPaused)
+                {
+                    m_bPaused = false;
+                    // Uses the stored socket, so Start must have run and Close must not have.
+                    WaitForUDPData(m_sock);
+                }
             }
-        
         }
         public Socket m_socket
         { get { return m_sock; } }
@@ -88,7 +90,7 @@ namespace MassWare
                 }
 
                 //开始接收数据
-                m_sock.BeginReceiveFrom(theSocPkt.dataBuffer, 0,
+                sc.BeginReceiveFrom(theSocPkt.dataBuffer, 0,
                     StateObjectUdp.BUFFER_SIZE, SocketFlags.None,
                     ref tmpRemoteEP, pfnReceivingCallBack, theSocPkt);
             }
@@ -114,10 +116,13 @@ namespace MassWare
                     ProcessData(theSockId, nRev);
                 }
                 // Each receive starts the next one, so only one receive is pending at any time.
-                if(!m_bSetPause)
-                   WaitForUDPData(theSockId.sock);
-                else
-                    m_bPaused=true;
+                lock (this)
+                {
+                    if(!m_bSetPause)
+                       WaitForUDPData(theSockId.sock);
+                    else
+                        m_bPaused=true;
+                }
 
             }
             catch (ObjectDisposedException)
@@ -127,6 +132,7 @@ namespace MassWare
             catch (SocketException se)
             {
                 Console.WriteLine(se.Message);
+                WaitForUDPData(((StateObjectUdp)asyn.AsyncState).sock);
             }
         }
 

@@ -103,9 +103,14 @@ namespace MassWare
 
 			// Sections are read once, in the order InformationServer, MassTools, Masslets, Rules;
 			// an absent optional section is passed over, one out of order is not revisited.
-			Parse();
-
-			m_xReader.Close();
+			try
+			{
+				Parse();
+			}
+			finally
+			{
+				m_xReader.Close();
+			}
 		}
 
 
@@ -183,7 +188,7 @@ namespace MassWare
 			if (m_xReader.Name != "MassTools")
 				return true;
 
-			if (!m_xReader.ReadToFollowing("component"))
+			if (!m_xReader.ReadToDescendant("component"))
 			{
 				m_xReader.Skip();				
 				return true;
@@ -312,7 +317,7 @@ namespace MassWare
 			if (m_xReader.Name != "Masslets")
 				return true;
 
-			if (!m_xReader.ReadToFollowing("component"))
+			if (!m_xReader.ReadToDescendant("component"))
 			{
 				m_xReader.Skip();
 				return true;
@@ -439,7 +444,7 @@ namespace MassWare
 			if (m_xReader.Name != "Rules")
 				return true;
 
-			if(!m_xReader.ReadToFollowing("rule"))
+			if(!m_xReader.ReadToDescendant("rule"))
 			{
 				m_xReader.Skip();
 				return true;

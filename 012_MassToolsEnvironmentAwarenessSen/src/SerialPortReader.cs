@@ -16,14 +16,14 @@ namespace MassTools.EnvironmentAwareness.SensorReader
 
         public SerialPortReader()
         {
-            // The thread is created once here, and a Thread can be started only once, so a second
-            // Start call throws ThreadStateException.
+            // A Thread can be started only once, so Start runs a new one each time.
             m_toolThread = new System.Threading.Thread(this.MeasureFunc);
         }
 
 
         public override bool Start()
         {
+            m_toolThread = new System.Threading.Thread(this.MeasureFunc);
             m_toolThread.Start();
             return true;
         }

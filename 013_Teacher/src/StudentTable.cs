@@ -52,6 +52,7 @@ namespace Teacher
                 }
             }
             this.m_studentClients.Clear();
+            this.m_strActiveKey = "All";
         }
 
         public void Add(string key, StudentRecord record)
@@ -69,7 +70,7 @@ namespace Teacher
         public void SendMsg(byte[] data)
         {
             // "All" broadcasts only to students with a connected chat socket; otherwise the single
-            // active student receives the message with no null or Connected check.
+            // active student receives the message unless its chat socket is null.
             if (this.m_strActiveKey == "All")
             {
                 IDictionaryEnumerator enumerator = this.m_studentClients.GetEnumerator();
@@ -81,7 +82,7 @@ namespace Teacher
                     }
                 }
             }
-            else
+            else if (((StudentRecord) this.m_studentClients[this.m_strActiveKey]).m_sockChbox != null)
             {
                 ((StudentRecord) this.m_studentClients[this.m_strActiveKey]).m_sockChbox.Send(data);
             }
