@@ -337,15 +337,7 @@ namespace MassWare
 					if (idSync == m_listReActs.Count)
 						m_listReActs.Add(act);
 					else
-					{
-						// the running one is replaced: the next payload starts the new one
-						if (idSync == m_idxReActs)
-						{
-							m_listReActs[idSync].Stop(false);
-							m_idxReActs = -1;
-						}
-						m_listReActs[idSync] = act;
-					}
+						ReplaceReActuator(idSync, act);
 				}
 
 				reply.Add(pair.m_idProActuator, idSync);
@@ -379,14 +371,7 @@ namespace MassWare
 					continue;
 				Actuator.AMDestination dest = m_listReActs[i].GetFirstDestination();
 				if (dest.endPoint.Equals(addr))
-				{
-					if (i == m_idxReActs)
-					{
-						m_listReActs[i].Stop(false);
-						m_idxReActs = -1;
-					}
-					m_listReActs[i] = null;
-				}
+					ReplaceReActuator(i, null);
 			}
 
 			for (int i = 0; i < m_listDests.Count; ++i)
@@ -400,6 +385,20 @@ namespace MassWare
 
 			foreach (Actuator act in m_listProActs)
 				act.RemoveDestination(addr);
+		}
+
+		/// <summary>
+		/// A running entry that is replaced or emptied is stopped first; the next payload then
+		/// starts whichever entry it names.
+		/// </summary>
+		private void ReplaceReActuator(int idx, Actuator act)
+		{
+			if (idx == m_idxReActs)
+			{
+				m_listReActs[idx].Stop(false);
+				m_idxReActs = -1;
+			}
+			m_listReActs[idx] = act;
 		}
 
 		public void ProcSyncAskInfo(IPAddress addr, byte[] data)
