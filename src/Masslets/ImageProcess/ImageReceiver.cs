@@ -13,9 +13,9 @@ namespace Masslets.ImageProcess
     /// </summary>
     public class ImageReceiver : Masslet, DataOutput
     {
-        public const int PORTVIDEO = 0x14f5;
-        public const int PORTAUDIO = 0x14f6;
-        public const int PORTSLIDE = 0x14f8;
+        public const int PORTVIDEO = 5365;
+        public const int PORTAUDIO = 5366;
+        public const int PORTSLIDE = 5368;
         private Socket m_sock;
         private MassletDataReadyEventHandler m_subscribers;
         private int m_nPort;
@@ -26,18 +26,18 @@ namespace Masslets.ImageProcess
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Combine(this.m_subscribers, value);
+                this.m_subscribers += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Remove(this.m_subscribers, value);
+                this.m_subscribers -= value;
             }
         }
 
         public ImageReceiver()
         {
-            this.m_nPort = 0x1e6c;
+            this.m_nPort = 7788;
         }
 
         public ImageReceiver(int port)
@@ -49,11 +49,11 @@ namespace Masslets.ImageProcess
         {
             if (bAdd)
             {
-                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Combine(this.m_subscribers, subs);
+                this.m_subscribers += subs;
             }
             else
             {
-                this.m_subscribers = (MassletDataReadyEventHandler) Delegate.Remove(this.m_subscribers, subs);
+                this.m_subscribers -= subs;
             }
         }
 
@@ -75,9 +75,7 @@ namespace Masslets.ImageProcess
             }
             catch (ObjectDisposedException)
             {
-                Debugger.Log(0, "1", @"
-OnDataReceived: Socket has been closed
-");
+                Debugger.Log(0, "1", "\nOnDataReceived: Socket has been closed\n");
             }
             catch (SocketException exception)
             {
@@ -112,8 +110,8 @@ OnDataReceived: Socket has been closed
             // A new socket is created on each call; the port must be set before Start to take
             // effect.
             this.m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            IPEndPoint remoteEPIn = new IPEndPoint(IPAddress.Any, this.m_nPort);
-            this.m_sock.Bind(remoteEPIn);
+            IPEndPoint localEP = new IPEndPoint(IPAddress.Any, this.m_nPort);
+            this.m_sock.Bind(localEP);
             this.WaitForUDPData(this.m_sock);
             return true;
         }
@@ -132,8 +130,7 @@ OnDataReceived: Socket has been closed
         {
             try
             {
-                IPEndPoint epIn = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint point = epIn;
+                EndPoint point = new IPEndPoint(IPAddress.Any, 0);
                 // A fresh state object per receive gives each datagram its own buffer and
                 // endpoint.
                 StateObjectUdp state = new StateObjectUdp();
@@ -143,9 +140,9 @@ OnDataReceived: Socket has been closed
                 {
                     this.pfnReceivingCallBack = new AsyncCallback(this.OnUDPDataReceived);
                 }
-                // A datagram larger than the 0x10000-byte buffer does not fit, and the receive
+                // A datagram larger than the 65536-byte buffer does not fit, and the receive
                 // fails with a SocketException.
-                sc.BeginReceiveFrom(state.dataBuffer, 0, 0x10000, SocketFlags.None, ref point, this.pfnReceivingCallBack, state);
+                sc.BeginReceiveFrom(state.dataBuffer, 0, StateObjectUdp.BUFFER_SIZE, SocketFlags.None, ref point, this.pfnReceivingCallBack, state);
             }
             catch (SocketException exception)
             {
@@ -163,8 +160,8 @@ OnDataReceived: Socket has been closed
 
         public class StateObjectUdp
         {
-            public const int BUFFER_SIZE = 0x10000;
-            public byte[] dataBuffer = new byte[0x10000];
+            public const int BUFFER_SIZE = 65536;
+            public byte[] dataBuffer = new byte[BUFFER_SIZE];
             public EndPoint remoteEndPoint;
             public Socket sock = null;
         }
