@@ -195,8 +195,7 @@ namespace MassWare
 
 		public static string CreateKey(EventExpr left, EventExpr right, char type)
 		{
-			string key = left.mPositiveTag + type + right.mPositiveTag;
-			return key;
+			return left.mPositiveTag + type + right.mPositiveTag;
 		}
 
 		public static EventExpr MergeEvents(EventExpr left, EventExpr right, char type)

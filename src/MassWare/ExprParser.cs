@@ -60,8 +60,7 @@ namespace MassWare
 
             stripWhite();
             m_tok = "";
-            char ch;
-            ch = m_ch;
+            char ch = m_ch;
             if ((m_ch >= 'A' && m_ch <= 'Z') || (m_ch >= 'a' && m_ch <= 'z'))
             {
                 do

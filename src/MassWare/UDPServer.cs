@@ -75,9 +75,7 @@ namespace MassWare
             {
                 //监听任何IP发来的UDP数据
 
-                IPEndPoint ipeSender = new IPEndPoint(
-                    IPAddress.Any, 0);
-                EndPoint tmpRemoteEP = (EndPoint)ipeSender;
+                EndPoint tmpRemoteEP = new IPEndPoint(IPAddress.Any, 0);
 
                 StateObjectUdp theSocPkt = new StateObjectUdp();
                 theSocPkt.sock = sc;

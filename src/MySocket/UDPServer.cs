@@ -79,8 +79,7 @@ namespace MySocket
         {
             try
             {
-                IPEndPoint tempRemoteEP = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint epTemp = tempRemoteEP;
+                EndPoint epTemp = new IPEndPoint(IPAddress.Any, 0);
                 StateObjectUdp so = new StateObjectUdp();
                 so.sock = sc;
                 so.remoteEndPoint = epTemp;
@@ -112,10 +111,9 @@ namespace MySocket
             try
             {
                 StateObjectUdp so = (StateObjectUdp)asyn.AsyncState;
-                int nReadBytes = 0;
                 // Fills remoteEndPoint with the sender's address; before this it only holds the
                 // Any/0 placeholder.
-                nReadBytes = so.sock.EndReceiveFrom(asyn, ref so.remoteEndPoint);
+                int nReadBytes = so.sock.EndReceiveFrom(asyn, ref so.remoteEndPoint);
 
                 // Copies just the bytes read, e.g. a 300-byte datagram yields a 300-byte array out
                 // of the 65536-byte buffer.

@@ -57,7 +57,7 @@ namespace Teacher
 
         public void Add(string key, StudentRecord record)
         {
-            // Hashtable.Add throws ArgumentException on a duplicate key, while the setter at 136
+            // Hashtable.Add throws ArgumentException on a duplicate key, while the indexer's setter
             // overwrites.
             this.m_studentClients.Add(key, record);
         }
@@ -90,53 +90,45 @@ namespace Teacher
 
         public void SendSlide(byte[] data)
         {
-            bool flag = true;
-            if (flag)
+            try
             {
-                try
+                // One SocketException from any student ends the loop, so students after the
+                // failing one miss this frame.
+                IDictionaryEnumerator enumerator = this.m_studentClients.GetEnumerator();
+                while (enumerator.MoveNext())
                 {
-                    // One SocketException from any student ends the loop, so students after the
-                    // failing one miss this frame.
-                    IDictionaryEnumerator enumerator = this.m_studentClients.GetEnumerator();
-                    while (enumerator.MoveNext())
+                    EndPoint endPoint = ((StudentRecord) enumerator.Value).m_endPointSlide;
+                    if (endPoint != null)
                     {
-                        EndPoint endPoint = ((StudentRecord) enumerator.Value).m_endPointSlide;
-                        if (endPoint != null)
-                        {
-                            this.sockSlide.SendTo(data, endPoint);
-                        }
+                        this.sockSlide.SendTo(data, endPoint);
                     }
                 }
-                catch (SocketException exception)
-                {
-                    MessageBox.Show(exception.Message);
-                }
+            }
+            catch (SocketException exception)
+            {
+                MessageBox.Show(exception.Message);
             }
         }
 
         public void SendVideo(byte[] data)
         {
-            bool flag = true;
-            if (flag)
+            try
             {
-                try
+                // As with slides, a failure sending to one student skips every later student
+                // for this frame.
+                IDictionaryEnumerator enumerator = this.m_studentClients.GetEnumerator();
+                while (enumerator.MoveNext())
                 {
-                    // As with slides, a failure sending to one student skips every later student
-                    // for this frame.
-                    IDictionaryEnumerator enumerator = this.m_studentClients.GetEnumerator();
-                    while (enumerator.MoveNext())
+                    EndPoint endPoint = ((StudentRecord) enumerator.Value).m_endPointVideo;
+                    if (endPoint != null)
                     {
-                        EndPoint endPoint = ((StudentRecord) enumerator.Value).m_endPointVideo;
-                        if (endPoint != null)
-                        {
-                            this.sockVideo.SendTo(data, endPoint);
-                        }
+                        this.sockVideo.SendTo(data, endPoint);
                     }
                 }
-                catch (SocketException exception)
-                {
-                    MessageBox.Show(exception.Message);
-                }
+            }
+            catch (SocketException exception)
+            {
+                MessageBox.Show(exception.Message);
             }
         }
 

@@ -52,8 +52,7 @@ namespace MassTools.AvailableBW3
             while (true)
             {
                 // local variables
-                IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
-			    EndPoint sep = ep;
+			    EndPoint sep = new IPEndPoint(IPAddress.Any, 0);
 			    byte[] buf = new byte[m_nPacketSize];
 
 			    try
@@ -100,7 +99,7 @@ namespace MassTools.AvailableBW3
 
             sendingTimer = new System.Timers.Timer();
             sendingTimer.Elapsed += new ElapsedEventHandler(sendingTimer_Elapsed);
-            sendingTimer.Interval = (double)m_nInterval; // Interval in milliseconds
+            sendingTimer.Interval = m_nInterval; // Interval in milliseconds
             sendingTimer.Start();
 
             mbStarted = true;
@@ -183,14 +182,13 @@ namespace MassTools.AvailableBW3
                 if (mClientSock.Poll(1000 * m_nInterval * m_nPacketNum, SelectMode.SelectRead))
                 {
                     // local variables
-                    IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
-                    EndPoint sep = ep;
+                    EndPoint sep = new IPEndPoint(IPAddress.Any, 0);
                     byte[] buf = new byte[m_nPacketSize];
 
                     // receive the response messages; an unreachable echo port is a lost echo
                     try
                     {
-                        int nRet = mClientSock.ReceiveFrom(buf, ref sep);
+                        mClientSock.ReceiveFrom(buf, ref sep);
                     }
                     catch (SocketException)
                     {

@@ -34,10 +34,8 @@ namespace Masslets.UDPClient
         /// </summary>
         public void DataReceiveCallBack(object sender, MassletEventArgs e)
         {
-            EndPoint remote;
-            foreach (EndPoint remote_loopVariable in this.m_remoteEndPoints)
+            foreach (EndPoint remote in this.m_remoteEndPoints)
             {
-                remote = remote_loopVariable;
                 this.m_localSocket.SendTo(e.mData, remote);
             }
         }

@@ -44,17 +44,15 @@ namespace Masslets.UDPServer
 		{
 			try
 			{
-				IPEndPoint ipReceive = new IPEndPoint(IPAddress.Any, 0);
-				EndPoint remote = (EndPoint)ipReceive;
+				EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
 				StateObjectUdp objState = new StateObjectUdp();
 				objState.sock = sc;
 				objState.remoteEndPoint = remote;
 							// The callback delegate is created once and reused for every receive.
 							if(pfnReceivingCallBack == null)
 					pfnReceivingCallBack = new AsyncCallback(OnUDPDataReceived);
-				IAsyncResult asynResult = 
-					sc.BeginReceiveFrom(objState.dataBuffer, 0,StateObjectUdp.BUFFER_SIZE, SocketFlags.None, ref remote, 
-						pfnReceivingCallBack, (object)objState );
+				sc.BeginReceiveFrom(objState.dataBuffer, 0,StateObjectUdp.BUFFER_SIZE, SocketFlags.None, ref remote, 
+					pfnReceivingCallBack, objState );
 			}
 			catch(SocketException se)
 			{

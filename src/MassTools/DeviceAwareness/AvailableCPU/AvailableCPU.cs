@@ -92,7 +92,6 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 		public string GetProcessorID()
 		{
 			string strProcessorID=string.Empty;
-			bool strSetValue = false;
 
 			ManagementClass searcher=new ManagementClass("Win32_Processor");
 			ManagementObjectCollection collection=searcher.GetInstances();
@@ -102,7 +101,6 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 				if(strProcessorID==string.Empty)
 				{
 					strProcessorID=obj.Properties["ProcessorId"].Value.ToString();
-					strSetValue=true;
 				}
 			}
 			return strProcessorID;
