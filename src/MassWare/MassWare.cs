@@ -461,7 +461,7 @@ namespace MassWare
 		
 		/// <summary>
 		/// Upper bound for every staging buffer used by the serializers in this file and in
-		/// SyncRequest.
+		/// SyncRequest and SyncReply.
 		/// </summary>
 		public const int MAXIMUMARRAYSIZE = 65535;
 		

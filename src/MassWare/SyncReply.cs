@@ -68,7 +68,7 @@ namespace MassWare
 		/// </summary>
 		public byte[] ToByteArray()
 		{
-			byte[] data = new byte[65535];    //缓存区，足够大点!!!
+			byte[] data = new byte[MassWare.MAXIMUMARRAYSIZE];    //缓存区，足够大点!!!
 			int start = 0;
 
 			//数据包个数

@@ -49,7 +49,7 @@ namespace MassWare
 		public void Send(byte type, byte[] data, IPAddress addr)
 		{
 			// Always sends to port 9730.
-			EndPoint ep = new IPEndPoint(addr, 9730);
+			EndPoint ep = new IPEndPoint(addr, Architecture.MASSWARE_SOCKET_PORT);
 			this.Send(type, data, ep);
 		}		
 		
