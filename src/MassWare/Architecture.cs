@@ -152,7 +152,7 @@ namespace MassWare
 		/// <summary>
 		/// resolve the app configure information
 		/// </summary>
-		public void AddAcutator(EventBC eve, Actuator pact, Actuator ract)
+		public void AddActuator(EventBC eve, Actuator pact, Actuator ract)
 		{
 			pact.mUdpClient = m_udpC;
 
@@ -280,7 +280,7 @@ namespace MassWare
 			{
 				case SYNCHRONIZATION_REQUEST:
 					{
-						ProcSyncReqestInfo(e.m_ipAddr, e.m_data);
+						ProcSyncRequestInfo(e.m_ipAddr, e.m_data);
 					} break;
 				case SYNCHRONIZATION_RESPONSE:
 					{
@@ -301,7 +301,7 @@ namespace MassWare
 			}
 		}
 
-		public void ProcSyncReqestInfo(IPAddress addr, byte[] data)
+		public void ProcSyncRequestInfo(IPAddress addr, byte[] data)
 		{
 			SyncRequest req = SyncRequest.FromByteArray(data);
 			SyncReply reply = new SyncReply();
@@ -355,7 +355,7 @@ namespace MassWare
 				if (pair.m_idProActuator < 0 || pair.m_idProActuator >= m_listProActs.Count)
 					continue;
 
-				m_listProActs[pair.m_idProActuator].AddDestination(addr, pair.m_idSyncAcutator);
+				m_listProActs[pair.m_idProActuator].AddDestination(addr, pair.m_idSyncActuator);
 			}
 
 			// add new destination address to the address list

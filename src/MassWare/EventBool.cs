@@ -11,7 +11,7 @@ namespace MassWare
         EventHandler mLeftEventHandler;
         EventHandler mRightEventHandler;
 
-        bool m_dLeft, m_dRight;
+        bool m_bLeft, m_bRight;
         public EventBool()
         {
         }
@@ -39,31 +39,31 @@ namespace MassWare
         /// </summary>
         public void LeftDataReceiveCallBack(object sender, EventArgs e)
         {
-            m_dLeft = true;
+            m_bLeft = true;
             CalResult();
             NotifySubScribers();
         }
         public void RightDataReceiveCallBack(object sender, EventArgs e)
         {
-            m_dRight = true;
+            m_bRight = true;
             CalResult();
             NotifySubScribers();
         }
 
         public bool mLeftValue
         {
-            get { return m_dLeft; }
+            get { return m_bLeft; }
             set
             {
-                m_dLeft = value; CalResult();
+                m_bLeft = value; CalResult();
             }
         }
         public bool mRightValue
         {
-            get { return m_dRight; }
+            get { return m_bRight; }
             set
             {
-                m_dRight = value; CalResult();
+                m_bRight = value; CalResult();
             }
         }
 
@@ -83,10 +83,10 @@ namespace MassWare
             switch (opType)
             {
                 case OPTYPE.AND:                    
-                    m_bValue = m_dLeft && m_dRight;
+                    m_bValue = m_bLeft && m_bRight;
                     break;
                 case OPTYPE.OR:
-                    m_bValue = m_dLeft || m_dRight;
+                    m_bValue = m_bLeft || m_bRight;
                     break;
                 // An unrecognized operator leaves the previous result unchanged.
                 default: break;

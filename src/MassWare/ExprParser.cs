@@ -45,7 +45,7 @@ namespace MassWare
         public EventExpr Parse()
         {
             m_type = Next();
-            EventExpr ret = S();
+            EventExpr ret = Expression();
 
             // the whole input must be one expression: only its end, read as "\0", may follow
             if (m_type != TOKENTYPE.JUNK || m_tok != "\0")
@@ -138,16 +138,16 @@ namespace MassWare
             }
         }
 
-        private EventExpr S()
+        private EventExpr Expression()
         {
-            EventExpr ret = T();
+            EventExpr ret = Term();
             EventExpr tmp;
 
             while (m_type == TOKENTYPE.ADD || m_type == TOKENTYPE.SUB)
             {
                 char ch = m_tok[0];
                 m_type = Next();
-                tmp = T();
+                tmp = Term();
 
                 string key = EventExpr.CreateKey(ret, tmp, ch);
 
@@ -163,16 +163,16 @@ namespace MassWare
             return ret;
         }
 
-        private EventExpr T()
+        private EventExpr Term()
         {
-            EventExpr ret = F();
+            EventExpr ret = Factor();
             EventExpr tmp;
 
             while (m_type == TOKENTYPE.MUL || m_type == TOKENTYPE.DIV)
             {
                 char ch = m_tok[0];
                 m_type = Next();
-                tmp = F();
+                tmp = Factor();
 
                 string key = EventExpr.CreateKey(ret, tmp, ch);
 
@@ -188,7 +188,7 @@ namespace MassWare
             return ret;
         }
 
-        private EventExpr F()
+        private EventExpr Factor()
         {
             EventExpr ret;
 
@@ -197,7 +197,7 @@ namespace MassWare
                 case TOKENTYPE.LPAR:
                     {
                         m_type = Next();
-                        ret = S();
+                        ret = Expression();
 
                         if (m_type != TOKENTYPE.RPAR)
                             throw new System.Exception("expr error: ')' expected.");

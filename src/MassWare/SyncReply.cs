@@ -12,14 +12,14 @@ namespace MassWare
 		public struct ReplyPair
 		{
 			public byte m_idProActuator;
-			public byte m_idSyncAcutator;
+			public byte m_idSyncActuator;
 
 
 			public byte[] ToByteArray()
 			{
 				byte[] dt = new byte[2];
 				dt[0] = m_idProActuator;
-				dt[1] = m_idSyncAcutator;
+				dt[1] = m_idSyncActuator;
 
 				return dt;
 			}
@@ -27,7 +27,7 @@ namespace MassWare
 			public void FromByteArray(byte[] dt)
 			{
 				m_idProActuator = dt[0];
-				m_idSyncAcutator = dt[1];
+				m_idSyncActuator = dt[1];
 			}
 		}
 
@@ -42,7 +42,7 @@ namespace MassWare
 		{
 			ReplyPair pair;
 			pair.m_idProActuator = id;
-			pair.m_idSyncAcutator = sid;
+			pair.m_idSyncActuator = sid;
 
 			mReplyPacket.Add(pair);
 		}
@@ -99,7 +99,7 @@ namespace MassWare
 
 		public static SyncReply FromByteArray(byte[] dt)
 		{
-			SyncReply test = new SyncReply();
+			SyncReply reply = new SyncReply();
 
 			int len = 4;            //4个字节，相当于int
 			int start = 0;
@@ -139,7 +139,7 @@ namespace MassWare
 
 				element.FromByteArray(array2);
 
-				test.mPacket.Add(element);
+				reply.mPacket.Add(element);
 			}
 
 			// Trailing bytes after the last pair are rejected.
@@ -148,7 +148,7 @@ namespace MassWare
 				throw new Exception("sync request packet error");
 			}
 
-			return test;
+			return reply;
 		}
 
 

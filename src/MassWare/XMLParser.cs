@@ -215,7 +215,7 @@ namespace MassWare
 		{
 			m_xReader.ReadStartElement("component");
 
-			MassToolReflectObject m_mto = new MassToolReflectObject();
+			MassToolReflectObject mto = new MassToolReflectObject();
 			Assembly asb = null;
 
 			// Without a file element the name is taken as a COM ProgID; with one, as a type name
@@ -236,7 +236,7 @@ namespace MassWare
 			m_xReader.ReadStartElement("name");
 			string name = m_xReader.ReadString().Trim();
 			m_xReader.ReadEndElement();
-			m_mto.name = name;
+			mto.name = name;
 
 			m_xReader.ReadStartElement("vtype");
 			string vtype = m_xReader.ReadString().Trim();
@@ -245,24 +245,24 @@ namespace MassWare
 			if (m_xReader.Name == "SubFun")
 			{
 				m_xReader.ReadStartElement("SubFun");
-				m_mto.outfunc = m_xReader.ReadString().Trim();
+				mto.outfunc = m_xReader.ReadString().Trim();
 				m_xReader.ReadEndElement();
 			}
 			else
-				m_mto.outfunc = "AddSubscriber";
+				mto.outfunc = "AddSubscriber";
 
 			m_xReader.ReadStartElement("alias");
 			string alias = m_xReader.ReadString().Trim();
 
 			if (asb == null)
 			{
-				m_mto.type = Type.GetTypeFromProgID(name);
-				m_mto.obj = Activator.CreateInstance(m_mto.type);
+				mto.type = Type.GetTypeFromProgID(name);
+				mto.obj = Activator.CreateInstance(mto.type);
 			}
 			else
 			{
-				m_mto.type = asb.GetType(name);
-				m_mto.obj = asb.CreateInstance(name);
+				mto.type = asb.GetType(name);
+				mto.obj = asb.CreateInstance(name);
 			}
 
 			// Each param calls a public one-argument method on the new instance, in document
@@ -292,12 +292,12 @@ namespace MassWare
 				// value depend on it.
 				param[0] = Convert.ChangeType(value, t);
 
-				System.Reflection.MethodInfo method = m_mto.type.GetMethod(name);
-				method.Invoke(m_mto.obj, param);
+				System.Reflection.MethodInfo method = mto.type.GetMethod(name);
+				method.Invoke(mto.obj, param);
 			}
 
 			// Hashtable.Add throws on a duplicate alias.
-			m_tbMasstools.Add(alias, m_mto);
+			m_tbMasstools.Add(alias, mto);
 			
 			return true;
 		}
@@ -364,20 +364,20 @@ namespace MassWare
 			m_xReader.ReadStartElement("alias");
 			string alias = m_xReader.ReadString().Trim();
 
-			MassletReflectObject m_lrfob = new MassletReflectObject();
-			m_lrfob.name = name;
+			MassletReflectObject lrfob = new MassletReflectObject();
+			lrfob.name = name;
 
 			if ("proActive" == strType || "reActive" == strType) //if there are parameter
 			{
 				if (file.IndexOf('\\') == -1)//no '\\' in path
-					m_lrfob.asb = Assembly.LoadFrom(m_path + file);
+					lrfob.asb = Assembly.LoadFrom(m_path + file);
 				else
-					m_lrfob.asb = Assembly.LoadFrom(file);
+					lrfob.asb = Assembly.LoadFrom(file);
 
-				m_lrfob.type = m_lrfob.asb.GetType(name);
-				m_lrfob.obj = m_lrfob.asb.CreateInstance(name);
+				lrfob.type = lrfob.asb.GetType(name);
+				lrfob.obj = lrfob.asb.CreateInstance(name);
 			}
-			m_lrfob.tbparam= new Hashtable();
+			lrfob.tbparam= new Hashtable();
 
 			while (m_xReader.ReadToNextSibling("param"))
 			{
@@ -409,23 +409,23 @@ namespace MassWare
 					object[] param = new object[1];
 					param[0] = Convert.ChangeType(prfob.value, t);
 
-					System.Reflection.MethodInfo method = m_lrfob.type.GetMethod(name);
-					method.Invoke(m_lrfob.obj, param);
+					System.Reflection.MethodInfo method = lrfob.type.GetMethod(name);
+					method.Invoke(lrfob.obj, param);
 				}
 
 				// A repeated param name throws.
-				m_lrfob.tbparam.Add(name, prfob);
+				lrfob.tbparam.Add(name, prfob);
 			}
 
 
 			// proActive and virtual are keyed by alias, reActive by its type name; any other atype
 			// is parsed but stored nowhere.
 			if ("proActive" == strType)
-				m_tbProMasslets.Add(alias, m_lrfob);
+				m_tbProMasslets.Add(alias, lrfob);
 			else if ("reActive" == strType)
-				m_tbReMasslets.Add(m_lrfob.name, m_lrfob);
+				m_tbReMasslets.Add(lrfob.name, lrfob);
 			else if ("virtual" == strType)
-				m_tbVMasslets.Add(alias, m_lrfob);
+				m_tbVMasslets.Add(alias, lrfob);
 
 			return true;
 		}
@@ -477,7 +477,7 @@ namespace MassWare
 			if (m_xReader.Name == "Actuator")
 				reAct = ParseActuator();
 
-			m_arch.AddAcutator(exp, proAct, reAct);
+			m_arch.AddActuator(exp, proAct, reAct);
 
 			return true;
 		}
@@ -667,9 +667,9 @@ namespace MassWare
 
 					if (strrs.Length == 1) //strrs = "alarm.Start"
 					{						
-						string[] tmppp = strrs[0].Split(ch1);
-						starts.Add(((MassletReflectObject)tb[tmppp[0].Trim()]).name);
-						ends.Add(tmppp[1].Trim());
+						string[] aliasAndFunc = strrs[0].Split(ch1);
+						starts.Add(((MassletReflectObject)tb[aliasAndFunc[0].Trim()]).name);
+						ends.Add(aliasAndFunc[1].Trim());
 					}
 					else
 					{

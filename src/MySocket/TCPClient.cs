@@ -20,9 +20,9 @@ namespace MySocket
         public TCPClient(string strIP, int port)       
         {
             // Takes the first resolved IPv4 address, since the socket below is InterNetwork.
-            IPAddress clientIP = Array.Find(Dns.GetHostEntry(strIP).AddressList, delegate(IPAddress a) { return a.AddressFamily == AddressFamily.InterNetwork; });
+            IPAddress serverIP = Array.Find(Dns.GetHostEntry(strIP).AddressList, delegate(IPAddress a) { return a.AddressFamily == AddressFamily.InterNetwork; });
             m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            IPEndPoint remoteEP = new IPEndPoint(clientIP, port);
+            IPEndPoint remoteEP = new IPEndPoint(serverIP, port);
             // Blocks the calling thread until the connection succeeds or throws.
             m_sock.Connect(remoteEP);
         }

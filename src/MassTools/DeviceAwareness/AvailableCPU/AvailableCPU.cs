@@ -110,17 +110,17 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 		{
 			double speed = 0;
 
-			ObjectQuery myQuery=new ObjectQuery("select * from Win32_Processor");
-			ManagementObjectSearcher myObject=new ManagementObjectSearcher(myQuery);
-			ManagementObjectCollection myCollection=myObject.Get();
-			foreach(ManagementObject mo in myCollection)
+			ObjectQuery query=new ObjectQuery("select * from Win32_Processor");
+			ManagementObjectSearcher searcher=new ManagementObjectSearcher(query);
+			ManagementObjectCollection collection=searcher.Get();
+			foreach(ManagementObject mo in collection)
 			{
 				// Adds up the clocks of every processor instance, so two processors at 2000 MHz
 				// give 4000.
 				speed=speed+Convert.ToDouble(mo.GetPropertyValue("CurrentClockSpeed"));
 			}
-			myCollection.Dispose();
-			myObject.Dispose();
+			collection.Dispose();
+			searcher.Dispose();
 			Console.WriteLine("Current CPU Speed = "+speed+" MHz");
 			// Divides by 1000, so 2400 MHz prints as 2.4.
 			Console.WriteLine("Current CPU Speed = "+(speed/1000)+" GHz");

@@ -12,10 +12,10 @@ namespace MassTools.DeviceAwareness.AvailableMemory
         private int m_nInterval = 500;
         private bool mbStarted = false;
 
-        private MassToolDataReadyEventHandler _MyDataReadyVar;
+        private MassToolDataReadyEventHandler m_dataReady;
         /// <summary>
         /// This hides the base event with new, so handlers added through this type are kept in
-        /// _MyDataReadyVar and receive the samples.
+        /// m_dataReady and receive the samples.
         /// </summary>
         public new event MassToolDataReadyEventHandler DataReadyEvent
         {
@@ -23,14 +23,14 @@ namespace MassTools.DeviceAwareness.AvailableMemory
             {
                 lock (this)
                 {
-                    _MyDataReadyVar += value;
+                    m_dataReady += value;
                 }
             }
             remove
             {
                 lock (this)
                 {
-                    _MyDataReadyVar -= value;
+                    m_dataReady -= value;
                 }
             }
         }
@@ -84,8 +84,8 @@ namespace MassTools.DeviceAwareness.AvailableMemory
         /// </summary>
         public void testmemTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (_MyDataReadyVar != null)
-                _MyDataReadyVar(this, new MassToolEventArgs(_perfCounter.NextValue()));
+            if (m_dataReady != null)
+                m_dataReady(this, new MassToolEventArgs(_perfCounter.NextValue()));
         }
         public void GetTotalMemorySize()
         {
