@@ -32,7 +32,6 @@ namespace MassTools.DeviceAwareness.AvailableCPU
 					cputestThread = new Thread(new ThreadStart(recvfun));
 
 					mbStarted = false;
-					m_toolThread = new Thread(new ThreadStart(MeasureFunc));
 				}
 
 				public override bool Start()
